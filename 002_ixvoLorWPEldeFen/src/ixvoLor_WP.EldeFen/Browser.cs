@@ -104,21 +104,25 @@ namespace EldeFen
         {
             get
             {
-                string url = _CurrentUri;
-                if (url.Length > 0)
-                {
-                    if (url.Contains("://"))
-                        url = url.Substring(url.IndexOf("://") + 3);
-
-                    if (url.Contains("www."))
-                        url = url.Substring(url.IndexOf("www.") + 4);
-
-                    if (url[url.Length - 1] == '/')
-                        url = url.Substring(0, url.Length - 1);
-                }
-
-                return url;
+                return Trim(_CurrentUri);
             }
+        }
+
+        public static string Trim(string url)
+        {
+            if (url.Length > 0)
+            {
+                if (url.Contains("://"))
+                    url = url.Substring(url.IndexOf("://") + 3);
+
+                if (url.Contains("www."))
+                    url = url.Substring(url.IndexOf("www.") + 4);
+
+                if (url[url.Length - 1] == '/')
+                    url = url.Substring(0, url.Length - 1);
+            }
+
+            return url;
         }
 
         #endregion Properties

@@ -8,6 +8,8 @@ namespace DordeVex
     using Microsoft.Phone.Shell;
     using System.IO.IsolatedStorage;
     using System.Windows.Resources;
+    using System.Windows.Media.Animation;
+    using System.Resources;
 
     public partial class App : Application
     {
@@ -118,5 +120,13 @@ namespace DordeVex
         /// Hämtar rotramen för nätprogrammet.
         /// </summary>
         public PhoneApplicationFrame RootFrame { get; private set; }
+    }
+
+    public enum NavigatMode
+    {
+        SWITCHTABLEFT,
+        SWITCHTABRIGHT,
+        BACK,
+        NEWWEB
     }
 }

@@ -1,6 +1,7 @@
 namespace DordeVex
 {
     using System;
+    using System.Linq;
     using System.Windows;
     using Microsoft.Phone.Controls;
     using System.Windows.Markup;
@@ -73,9 +74,9 @@ namespace DordeVex
 
         private void DeleteHistoryButton_Click(object sender, RoutedEventArgs e)
         {
-            foreach (WebPage d in ProgramData.Current.History)
+            foreach (WebPage d in ProgramData.Current.History.ToArray())
             {
-                if (ProgramData.Current.IsFavorite(d))
+                if (!ProgramData.Current.IsFavorite(d))
                 {
                     ProgramData.Current.RemoveFromHistory(d);
                 }
