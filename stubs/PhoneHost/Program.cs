@@ -4,6 +4,7 @@
 // last page, quit or the end of the input closes the app (Closing).
 using System;
 using System.Net;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using DordeVex;
@@ -38,7 +39,7 @@ Device device = new Device
 device.Boot(() => new App());
 Console.Write(device.Screen());
 string line;
-while (!device.Closed && (line = Console.ReadLine()) != null)
+while (!device.Closed && (line = Read(device)) != null)
 {
     string[] words = line.Trim().Split(' ', 2);
     string[] parts = words.Length > 1 ? words[1].Split(' ', 3) : new string[0];
@@ -78,3 +79,14 @@ if (!device.Closed)
     device.Close();
 }
 Console.WriteLine("(closed)");
+
+// The phone's UI thread goes on while the person thinks: what the app waits for (a page's icon) arrives meanwhile.
+static string Read(Device device)
+{
+    Task<string> read = Task.Factory.StartNew(Console.ReadLine, TaskCreationOptions.LongRunning);
+    while (!read.Wait(20))
+    {
+        device.Pump(0);
+    }
+    return read.Result;
+}

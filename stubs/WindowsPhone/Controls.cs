@@ -172,11 +172,12 @@ namespace System.Windows.Controls
         }
 
         public InputScope InputScope { get => Get<InputScope>(); set => Set(value); }
-        public string SelectedText { get; private set; }
 
         public event TextChangedEventHandler TextChanged;
 
-        public void Select(int start, int length) => SelectedText = Text.Substring(start, length);
+        public void Select(int start, int length)
+        {
+        }
     }
 
     [ContentProperty("Items")]
@@ -323,8 +324,6 @@ namespace System.Windows.Controls.Primitives
             }
         }
 
-        public int SelectedIndex => Shown.IndexOf(SelectedItem);
-
         public event SelectionChangedEventHandler SelectionChanged;
 
         internal override void OnItemsChanged()
@@ -416,15 +415,13 @@ namespace System.Windows.Navigation
 
     public class NavigationEventArgs : EventArgs
     {
-        internal NavigationEventArgs(Uri uri, object content, NavigationMode mode = NavigationMode.New)
+        internal NavigationEventArgs(Uri uri, NavigationMode mode = NavigationMode.New)
         {
             Uri = uri;
-            Content = content;
             NavigationMode = mode;
         }
 
         public Uri Uri { get; }
-        public object Content { get; }
         public NavigationMode NavigationMode { get; }
     }
 
@@ -438,7 +435,6 @@ namespace System.Windows.Navigation
 
         public Uri Uri { get; }
         public Exception Exception { get; }
-        public bool Handled { get; set; }
     }
 
     public class NavigationService

@@ -98,14 +98,11 @@ namespace WindowsPhone
         {
             CancelEventArgs e = new CancelEventArgs();
             Page.OnBackKeyPress(e);
-            if (e.Cancel)
-            {
-            }
-            else if (PhoneApplicationFrame.Current.BackStack.Count > 0)
+            if (!e.Cancel && PhoneApplicationFrame.Current.BackStack.Count > 0)
             {
                 PhoneApplicationFrame.Current.GoBack();
             }
-            else
+            else if (!e.Cancel)
             {
                 Close();
             }
@@ -246,7 +243,7 @@ namespace WindowsPhone
             if (Page?.ApplicationBar?.IsVisible == true)
             {
                 screen.AppendLine("app bar: " + AppBarItems(Page.ApplicationBar.Buttons));
-                screen.AppendLine("menu: " + AppBarItems(Page.ApplicationBar.MenuItems));
+                screen.Append(Page.ApplicationBar.MenuItems.Count > 0 ? "menu: " + AppBarItems(Page.ApplicationBar.MenuItems) + "\n" : "");
             }
             if (Prompt != null)
             {

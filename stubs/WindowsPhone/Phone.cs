@@ -129,7 +129,7 @@ namespace Microsoft.Phone.Controls
         {
             page.NavigationService = new NavigationService(this);
             Content = page;
-            NavigationEventArgs e = new NavigationEventArgs(page.Source, page, mode);
+            NavigationEventArgs e = new NavigationEventArgs(page.Source, mode);
             Navigated?.Invoke(this, e);
             page.OnNavigatedTo(e);
         }
@@ -195,7 +195,7 @@ namespace Microsoft.Phone.Controls
                 Journal.Add(uri);
                 position = Journal.Count - 1;
             }
-            Navigated?.Invoke(this, new NavigationEventArgs(uri, null));
+            Navigated?.Invoke(this, new NavigationEventArgs(uri));
         }
 
         public object InvokeScript(string scriptName, params string[] args)
@@ -207,7 +207,7 @@ namespace Microsoft.Phone.Controls
             {
                 Navigating?.Invoke(this, new NavigatingEventArgs(Journal[target]));
                 position = target;
-                Navigated?.Invoke(this, new NavigationEventArgs(Source, null));
+                Navigated?.Invoke(this, new NavigationEventArgs(Source));
             }
             return Source == null ? null : Answer(Source, scriptName);
         }
@@ -429,7 +429,6 @@ namespace Coding4Fun.Phone.Controls
     public class PopUpEventArgs<T, TPopUpResult> : EventArgs
     {
         public T Result { get; internal set; }
-        public TPopUpResult PopUpResult { get; internal set; }
     }
 
     public class InputPrompt
@@ -441,11 +440,7 @@ namespace Coding4Fun.Phone.Controls
 
         public void Show() => Device.Current.Prompt = this;
 
-        internal void Complete(string text) => Completed?.Invoke(this, new PopUpEventArgs<string, PopUpResult>
-        {
-            Result = text,
-            PopUpResult = text == null ? PopUpResult.Cancelled : PopUpResult.Ok
-        });
+        internal void Complete(string text) => Completed?.Invoke(this, new PopUpEventArgs<string, PopUpResult> { Result = text });
     }
 }
 

@@ -5,7 +5,6 @@ using System;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -120,16 +119,14 @@ namespace System.Windows
 
     public struct Duration
     {
-        public TimeSpan TimeSpan { get; private set; }
-
-        public static implicit operator Duration(TimeSpan timeSpan) => new Duration { TimeSpan = timeSpan };
+        public static implicit operator Duration(TimeSpan timeSpan) => new Duration();
     }
 
     public class PropertyPath
     {
-        public PropertyPath(string path, params object[] pathParameters) => Path = path;
-
-        public string Path { get; }
+        public PropertyPath(string path, params object[] pathParameters)
+        {
+        }
     }
 
     public class RoutedEventArgs : EventArgs
@@ -283,8 +280,6 @@ namespace System.Windows
 
     public class ApplicationUnhandledExceptionEventArgs : EventArgs
     {
-        public Exception ExceptionObject { get; internal set; }
-        public bool Handled { get; set; }
     }
 
     public class Application
@@ -656,7 +651,6 @@ namespace System.Windows.Media
 
     public class CompositeTransform : Transform
     {
-        public double TranslateX { get; set; }
     }
 
     public class ImageSource : DependencyObject

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using EldeFen.ServiceReference1;
 using ImageService;
@@ -69,7 +70,7 @@ namespace DordeVex.Tests
             Assert.Equal(new[] { "http://www.bing.com/search?q=two words", "http://a.example/x", "http://www.bing.com/" }, Data.History.Select(p => p.PageUrl));
 
             phone.Type("UrlTextBox", "a.ex");
-            Assert.Contains("0. http://a.example/x", phone.Screen());
+            Assert.Equal(new[] { "http://a.example/x" }, ((ListBox)phone.Find("ListItems")).ItemsSource.Cast<WebPage>().Select(p => p.PageUrl));
             phone.Pick("ListItems", 0);
             Assert.Equal("http://a.example/x", phone.Browser.Source.ToString());
         }
@@ -309,8 +310,8 @@ namespace DordeVex.Tests
             phone.AppBarButton(1);
             Match icon = Regex.Match(phone.Screen(), @"0\. icon http://images\.example/Bitmap/(\w+)\.png");
             Assert.True(icon.Success);
-            byte[] shown = new HttpClient().GetByteArrayAsync(images.Address + "Bitmap/" + icon.Groups[1].Value + ".png").Result;
-            Assert.Equal(SKColors.Red, SKBitmap.Decode(shown).GetPixel(8, 8));
+            HttpResponseMessage shown = new HttpClient().Send(new HttpRequestMessage(HttpMethod.Get, images.Address + "Bitmap/" + icon.Groups[1].Value + ".png"));
+            Assert.Equal(SKColors.Red, SKBitmap.Decode(shown.Content.ReadAsStream()).GetPixel(8, 8));
         }
 
         [Fact]
