@@ -179,7 +179,7 @@ namespace DordeVex
 
         public bool IsFavorite(WebPage page)
         {
-            WebPage found = History.FirstOrDefault(p => p.Equals(page));
+            WebPage found = Find(page.PageUrl);
             return found != null && found.IsFavorite;
         }
 
@@ -196,10 +196,12 @@ namespace DordeVex
 
         public void AddToFavorite(Browser browser)
         {
-            WebPage page = new WebPage { PageUrl = browser.CurrentUri };
-            if (!History.Contains(page))
+            WebPage page = Find(browser.CurrentUri);
+            if (page == null)
+            {
+                page = new WebPage { PageUrl = browser.CurrentUri };
                 History.Insert(0, page);
-            page = History[History.IndexOf(page)];
+            }
             page.PageTitle = browser.PageTitle;
             AddToFavorite(page);
         }
@@ -212,9 +214,14 @@ namespace DordeVex
 
         public void RemoveFromFavorite(Browser browser)
         {
-            WebPage page = History.FirstOrDefault(p => p.Equals(new WebPage { PageUrl = browser.CurrentUri }));
+            WebPage page = Find(browser.CurrentUri);
             if (page != null)
                 RemoveFromFavorite(page);
+        }
+
+        private WebPage Find(string url)
+        {
+            return History.FirstOrDefault(p => p.Equals(new WebPage { PageUrl = url }));
         }
 
         public void Serialize()
