@@ -61,7 +61,7 @@ while (!device.Closed && (line = Read(device)) != null)
             case "back": device.Back(); break;
             case "answer": device.AnswerPrompt(words.Length > 1 ? words[1] : ""); break;
             case "web": device.SetPage(parts[0], parts[1], parts[2]); break;
-            case "cookie": device.Browser.GetCookies().Add(new Cookie(words[1].Split('=')[0], words[1].Split('=', 2)[1], "/", device.Browser.Source.Host)); break;
+            case "cookie": Cookie cookie = new Cookie(words[1].Split('=')[0], words[1].Split('=', 2)[1], "/", device.ShownPage.Host); device.Browser.GetCookies().Add(cookie); break;
             case "suspend": device.Suspend(); break;
             case "resume": device.Resume(); break;
             case "quit": device.Close(); break;

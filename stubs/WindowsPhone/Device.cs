@@ -44,6 +44,7 @@ namespace WindowsPhone
         public InputPrompt Prompt { get; internal set; }
         public PhoneApplicationPage Page => PhoneApplicationFrame.Current?.Content as PhoneApplicationPage;
         public WebBrowser Browser => Tree(Page).OfType<WebBrowser>().FirstOrDefault();
+        public Uri ShownPage => Browser?.Source ?? throw new InvalidOperationException("no web page is shown");
 
         public static IEnumerable<FrameworkElement> Tree(FrameworkElement root, bool intoLists = true)
         {
@@ -169,9 +170,9 @@ namespace WindowsPhone
             Pump();
         }
 
-        public void AppBarButton(int index) => PressAppBar(Page.ApplicationBar.Buttons, index);
+        public void AppBarButton(int index) => PressAppBar(Page.ApplicationBar?.Buttons, index);
 
-        public void AppBarMenu(int index) => PressAppBar(Page.ApplicationBar.MenuItems, index);
+        public void AppBarMenu(int index) => PressAppBar(Page.ApplicationBar?.MenuItems, index);
 
         public void TapPage()
         {
@@ -181,7 +182,7 @@ namespace WindowsPhone
 
         public void Hold(string link)
         {
-            SetPage(Browser.Source.ToString(), "getCurrentLink", link);
+            SetPage(ShownPage.ToString(), "getCurrentLink", link);
             Gesture(l => l.OnHold(new Microsoft.Phone.Controls.GestureEventArgs { Position = new Point(240, 400) }));
         }
 
@@ -211,7 +212,7 @@ namespace WindowsPhone
 
         public void AnswerPrompt(string text)
         {
-            InputPrompt prompt = Prompt;
+            InputPrompt prompt = Prompt ?? throw new InvalidOperationException("no prompt is shown");
             Prompt = null;
             prompt.Complete(text);
             Pump();
@@ -273,9 +274,17 @@ namespace WindowsPhone
                 + string.Join(" | ", Tree(c).Skip(1).Select(x => x is Image image ? (image.Source == null ? null : "icon " + image.Source) : x is ToggleButton ? Describe(x) : Label(x)).Where(x => !string.IsNullOrEmpty(x))))),
             TextBlock t when t.Text.Length > 0 => (t.Name != null ? t.Name + ": " : "") + t.Text,
             ProgressBar p when p.IsIndeterminate => "(loading)",
-            WebBrowser w => "web page: " + w.Source + string.Concat(w.GetCookies().Cast<System.Net.Cookie>().Where(c => !c.Expired).Select(c => " cookie " + c)),
+            WebBrowser w => "web page: " + w.Source + string.Concat(w.GetCookies().Cast<System.Net.Cookie>().Where(c => !c.Expired).Select(c => " cookie " + c))
+                + (string.IsNullOrEmpty(w.Headers) ? "" : " (" + w.Headers + ")") + Ran(w),
             _ => null
         };
+
+        private static string Ran(WebBrowser browser)
+        {
+            string ran = string.Concat(browser.Scripts.Skip(browser.ShownScripts).Select(s => "\n  ran " + (s.Length > 72 ? s.Substring(0, 69) + "..." : s)));
+            browser.ShownScripts = browser.Scripts.Count;
+            return ran;
+        }
 
         private static FrameworkElement Owner(FrameworkElement e)
         {
@@ -292,8 +301,8 @@ namespace WindowsPhone
 
         private void PressAppBar(System.Collections.IList items, int index)
         {
-            ApplicationBarMenuItem item = (ApplicationBarMenuItem)items[index];
-            if (!Page.ApplicationBar.IsVisible || !item.IsEnabled)
+            ApplicationBarMenuItem item = (ApplicationBarMenuItem)items?[index];
+            if (item == null || !Page.ApplicationBar.IsVisible || !item.IsEnabled)
             {
                 throw new InvalidOperationException("the app bar item " + index + " is not shown or is off");
             }

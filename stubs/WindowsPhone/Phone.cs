@@ -167,6 +167,7 @@ namespace Microsoft.Phone.Controls
         internal readonly List<string> Scripts = new List<string>();
         internal readonly CookieCollection Cookies = new CookieCollection();
         internal string Headers;
+        internal int ShownScripts;
         private int position = -1;
 
         public bool IsScriptEnabled { get; set; }
