@@ -56,6 +56,12 @@ namespace DordeVex.Tests
             Assert.Equal(new[] { "http://a.example/", "http://b.example/" }, Data.Browsers.Select(b => b.CurrentUri));
             Assert.Equal("http://b.example/", phone.Browser.Source.ToString());
             Assert.Equal(3, Data.History.Count);
+
+            phone.AppBarButton(1);
+            phone.Pick("TabBoxs", 1, "close");
+            phone.Suspend();
+            phone = Phone.Start(keepStorage: true, tombstoned: true);
+            Assert.Same(Data.Browsers[0], Phone.Tab);
         }
 
         [Fact]
@@ -73,6 +79,13 @@ namespace DordeVex.Tests
             Assert.Equal(new[] { "http://a.example/x" }, ((ListBox)phone.Find("ListItems")).ItemsSource.Cast<WebPage>().Select(p => p.PageUrl));
             phone.Pick("ListItems", 0);
             Assert.Equal("http://a.example/x", phone.Browser.Source.ToString());
+
+            EldeFen.AutoCompleteBox box = (EldeFen.AutoCompleteBox)phone.Find("UrlTextBox");
+            box.ItemsSource = new[] { new WebPage(), new WebPage { PageUrl = "http://b.example/" } };
+            phone.Type("UrlTextBox", "b.ex");
+            Assert.Single(box.AutoCompleteList.ItemsSource.Cast<WebPage>());
+            box.ItemsSource = null;
+            phone.Type("UrlTextBox", "c");
         }
 
         [Fact]
@@ -202,7 +215,8 @@ namespace DordeVex.Tests
             phone.Go("b.example");
             phone.AppBarMenu(2);
             Cookie cookie = new Cookie("sid", "1", "/", "b.example");
-            phone.Browser.GetCookies().Add(cookie);
+            WebBrowser browser = phone.Browser;
+            browser.GetCookies().Add(cookie);
 
             phone.AppBarMenu(7);
             phone.Type("UrlTextBox", "a.ex");
@@ -214,6 +228,7 @@ namespace DordeVex.Tests
             Assert.Equal(new[] { "http://b.example/" }, Data.History.Select(p => p.PageUrl));
             phone.Tap("delete cookies");
             Assert.True(cookie.Expired);
+            Assert.Contains("execScript(document.cookie='sid=; expires=Thu, 01 Jan 1970 00:00:00 GMT; path=/')", browser.Scripts);
             phone.Back();
 
             phone.Go("w");
@@ -281,6 +296,9 @@ namespace DordeVex.Tests
             phone.Go(site + "page");
             phone.AppBarMenu(6);
             Assert.Equal("launched: web browser " + site + "page", phone.Records.Last());
+            phone.Type("UrlTextBox", "a.example");
+            phone.AppBarMenu(6);
+            Assert.Equal("launched: web browser http://a.example/", phone.Records.Last());
             phone.SetPage(site + "doc.pdf", "content-type", "application/pdf");
             phone.Go(site + "doc.pdf");
             Assert.True(phone.PumpUntil(() => phone.Records.Contains("launched: web browser " + site + "doc.pdf")));

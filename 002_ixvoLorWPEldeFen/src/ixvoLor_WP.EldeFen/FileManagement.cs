@@ -85,7 +85,9 @@ namespace EldeFen
         private void TextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             object[] args = new object[1];
-            int count = (int)ItemsSource.GetType().GetProperty("Count").GetValue(ItemsSource, null);
+            if (ItemsSource == null)
+                return;
+            int count = ItemsSource.Cast<object>().Count();
             LB_ItemsSource.Clear();
             PropertyInfo propInfo = null;
             MemberInfo[] DefaultMembers = ItemsSource.GetType().GetDefaultMembers();
@@ -99,10 +101,10 @@ namespace EldeFen
             for (int i = 0; i < count; i++)
             {
                 args[0] = i;
-                object item = propInfo.GetValue(ItemsSource, args);
+                object item = propInfo != null ? propInfo.GetValue(ItemsSource, args) : ItemsSource.Cast<object>().ElementAt(i);
                 object valueStr = item.GetType().GetProperty(PropertyFilter).GetValue(item, null);
 
-                if (!string.IsNullOrEmpty(this.TextBox.Text) && valueStr.ToString().ToLower().Contains(this.TextBox.Text.ToLower()))
+                if (!string.IsNullOrEmpty(this.TextBox.Text) && valueStr != null && valueStr.ToString().ToLower().Contains(this.TextBox.Text.ToLower()))
                 {
                     this.LB_ItemsSource.Add(item);
                 }

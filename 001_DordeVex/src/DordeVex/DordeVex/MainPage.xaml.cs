@@ -437,6 +437,9 @@ namespace DordeVex
                     testUrl = string.Format(ProgramData.Current.Settings.CurrentSearchProvider.SearchString, testUrl);
                 }
 
+                if (!testUrl.Contains(":"))
+                    testUrl = "http://" + testUrl;
+
                 return testUrl;
             }
             catch (UriFormatException)

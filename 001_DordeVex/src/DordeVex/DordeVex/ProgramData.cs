@@ -256,7 +256,7 @@ namespace DordeVex
             Browsers.Clear();
             BrowserStack.Clear();
             data.Tabs.ForEach(url => Browsers.Add(new Browser { InitialUri = url }));
-            CurrentBrowser = Browsers.Count > 0 ? Browsers[data.CurrentTab] : null;
+            CurrentBrowser = Browsers.Count > 0 ? Browsers[Math.Max(data.CurrentTab, 0)] : null;
         }
 
         #endregion Methods
