@@ -122,7 +122,7 @@ namespace DordeVex
         public PhoneApplicationFrame RootFrame { get; private set; }
     }
 
-    public enum NavigatMode
+    public enum NavigateMode
     {
         SWITCHTABLEFT,
         SWITCHTABRIGHT,

@@ -34,7 +34,7 @@ namespace DordeVex
         private string currentLink;
         private PageOrientation lastOrientation = PageOrientation.Portrait;
         private List<string> historyUrl;
-        private NavigatMode navigateMode = NavigatMode.NEWWEB;
+        private NavigateMode navigateMode = NavigateMode.NEWWEB;
 
         #endregion
 
@@ -366,7 +366,7 @@ namespace DordeVex
                 e.Cancel = ProgramData.Current.PopBrowserStack();
                 if (e.Cancel)
                 {
-                    navigateMode = NavigatMode.SWITCHTABLEFT;
+                    navigateMode = NavigateMode.SWITCHTABLEFT;
                     GotoTab(ProgramData.Current.Browsers.IndexOf(ProgramData.Current.CurrentBrowser));
                 }
             }
@@ -393,7 +393,7 @@ namespace DordeVex
 
                     if (result)
                     {
-                        navigateMode = NavigatMode.SWITCHTABLEFT;
+                        navigateMode = NavigateMode.SWITCHTABLEFT;
                         GotoTab(ProgramData.Current.Browsers.IndexOf(ProgramData.Current.CurrentBrowser));
                     }
                     break;
@@ -403,7 +403,7 @@ namespace DordeVex
                     if (ProgramData.Current.CurrentBrowser != ProgramData.Current.Browsers[data])
                     {
                         ProgramData.Current.SelectTab(data);
-                        navigateMode = NavigatMode.SWITCHTABLEFT;
+                        navigateMode = NavigateMode.SWITCHTABLEFT;
                         GotoTab(ProgramData.Current.Browsers.IndexOf(ProgramData.Current.CurrentBrowser));
                     }
 
@@ -470,7 +470,7 @@ namespace DordeVex
                             {
                                 if (ProgramData.Current.Browsers.IndexOf(ProgramData.Current.CurrentBrowser) > 0)
                                 {
-                                    navigateMode = NavigatMode.SWITCHTABLEFT;
+                                    navigateMode = NavigateMode.SWITCHTABLEFT;
                                     GotoTab(ProgramData.Current.Browsers.IndexOf(ProgramData.Current.CurrentBrowser) - 1);
                                 }
                             }
@@ -490,7 +490,7 @@ namespace DordeVex
                             {
                                 if (ProgramData.Current.Browsers.IndexOf(ProgramData.Current.CurrentBrowser) < ProgramData.Current.Browsers.Count - 1)
                                 {
-                                    navigateMode = NavigatMode.SWITCHTABRIGHT;
+                                    navigateMode = NavigateMode.SWITCHTABRIGHT;
                                     GotoTab(ProgramData.Current.Browsers.IndexOf(ProgramData.Current.CurrentBrowser) + 1);
                                 }
                             }
@@ -543,11 +543,11 @@ namespace DordeVex
 
                 if (!isShowControl)
                 {
-                    if (navigateMode == NavigatMode.NEWWEB || navigateMode == NavigatMode.SWITCHTABLEFT)
+                    if (navigateMode == NavigateMode.NEWWEB || navigateMode == NavigateMode.SWITCHTABLEFT)
                     {
                         AnimateGrid.Margin = new Thickness(-AnimateGrid.Width - 1, 0, AnimateGrid.Width + 1, 0);
                     }
-                    else if (navigateMode == NavigatMode.SWITCHTABRIGHT)
+                    else if (navigateMode == NavigateMode.SWITCHTABRIGHT)
                     {
                         AnimateGrid.Margin = new Thickness(AnimateGrid.Width + 1, 0, -AnimateGrid.Width - 1, 0);
                     }
@@ -557,22 +557,22 @@ namespace DordeVex
                     #region new url controller size and AnimateGrid Margin change
                     if (lastOrientation == PageOrientation.Portrait || lastOrientation == PageOrientation.PortraitUp || lastOrientation == PageOrientation.PortraitDown)
                     {
-                        if (navigateMode == NavigatMode.NEWWEB || navigateMode == NavigatMode.SWITCHTABLEFT)
+                        if (navigateMode == NavigateMode.NEWWEB || navigateMode == NavigateMode.SWITCHTABLEFT)
                         {
                             AnimateGrid.Margin = new Thickness(-AnimateGrid.Width - 1, 72, AnimateGrid.Width + 1, 0);
                         }
-                        else if (navigateMode == NavigatMode.SWITCHTABRIGHT)
+                        else if (navigateMode == NavigateMode.SWITCHTABRIGHT)
                         {
                             AnimateGrid.Margin = new Thickness(AnimateGrid.Width + 1, 72, -AnimateGrid.Width - 1, 0);
                         }
                     }
                     else
                     {
-                        if (navigateMode == NavigatMode.NEWWEB || navigateMode == NavigatMode.SWITCHTABLEFT)
+                        if (navigateMode == NavigateMode.NEWWEB || navigateMode == NavigateMode.SWITCHTABLEFT)
                         {
                             AnimateGrid.Margin = new Thickness(-AnimateGrid.Width - 1, UrlPanel.ActualHeight, AnimateGrid.Width + 1, 0);
                         }
-                        else if (navigateMode == NavigatMode.SWITCHTABRIGHT)
+                        else if (navigateMode == NavigateMode.SWITCHTABRIGHT)
                         {
                             AnimateGrid.Margin = new Thickness(AnimateGrid.Width + 1, UrlPanel.ActualHeight, -AnimateGrid.Width - 1, 0);
                         }
@@ -580,25 +580,25 @@ namespace DordeVex
                     #endregion
                 }
 
-                DoubleAnimation animtion = new DoubleAnimation();
+                DoubleAnimation animation = new DoubleAnimation();
 
-                animtion.Duration = TimeSpan.FromSeconds(0.075);
-                animtion.AutoReverse = false;
-                Storyboard.SetTargetProperty(animtion, new PropertyPath("(UIElement.RenderTransform).(CompositeTransform.TranslateX)"));
-                Storyboard.SetTarget(animtion, AnimateGrid);
-                animtion.From = 0;
-                if (navigateMode == NavigatMode.NEWWEB || navigateMode == NavigatMode.SWITCHTABLEFT)
+                animation.Duration = TimeSpan.FromSeconds(0.075);
+                animation.AutoReverse = false;
+                Storyboard.SetTargetProperty(animation, new PropertyPath("(UIElement.RenderTransform).(CompositeTransform.TranslateX)"));
+                Storyboard.SetTarget(animation, AnimateGrid);
+                animation.From = 0;
+                if (navigateMode == NavigateMode.NEWWEB || navigateMode == NavigateMode.SWITCHTABLEFT)
                 {
-                    animtion.To = AnimateGrid.Width;
+                    animation.To = AnimateGrid.Width;
                 }
-                else if (navigateMode == NavigatMode.SWITCHTABRIGHT)
+                else if (navigateMode == NavigateMode.SWITCHTABRIGHT)
                 {
-                    animtion.To = -AnimateGrid.Width;
+                    animation.To = -AnimateGrid.Width;
                 }
 
                 Storyboard sb = new Storyboard();
 
-                sb.Children.Add(animtion);
+                sb.Children.Add(animation);
                 EventHandler eh = null;
                 eh = new EventHandler((object s, EventArgs args) =>
                     {
@@ -791,7 +791,7 @@ namespace DordeVex
             NavigationService.Navigate(new Uri("/TabPage.xaml", UriKind.Relative));
         }
 
-        private void AddtoFavorite2_Click(object sender, EventArgs e)
+        private void AddToFavorite_Click(object sender, EventArgs e)
         {
             if (ProgramData.Current.IsFavorite(ProgramData.Current.CurrentBrowser))
             {

@@ -36,7 +36,7 @@ namespace EldeFen
             LB_ItemsSource = new ObservableCollection<object>();
             InitializeComponent();
             this.ListItems.ItemsSource = LB_ItemsSource;
-            this.UC_Layoot.Children.Remove(ListItems);
+            this.UC_Layout.Children.Remove(ListItems);
         }
 
         public ListBox AutoCompleteList

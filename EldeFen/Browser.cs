@@ -31,7 +31,7 @@ namespace EldeFen
         private string _PageIcon = "";
         private string _PageIconImage = "";
         private string _CurrentUri = "";
-        private bool isFirsTimeLoad = true;
+        private bool isFirstTimeLoad = true;
 
         #endregion Fields
 
@@ -194,9 +194,9 @@ namespace EldeFen
                 currentNavigatingEventArgs = evt.EventArgs;
                 try
                 {
-                    HttpWebRequest httReq = (HttpWebRequest)HttpWebRequest.Create(evt.EventArgs.Uri);
-                    httReq.Method = "HEAD";
-                    httReq.BeginGetResponse(new AsyncCallback(GetResponseCallback), httReq);
+                    HttpWebRequest httpReq = (HttpWebRequest)HttpWebRequest.Create(evt.EventArgs.Uri);
+                    httpReq.Method = "HEAD";
+                    httpReq.BeginGetResponse(new AsyncCallback(GetResponseCallback), httpReq);
                 }
                 catch
                 {
@@ -282,7 +282,7 @@ namespace EldeFen
 
         private void WebBrowser_Loaded(object sender, RoutedEventArgs e)
         {
-            if (isFirsTimeLoad)
+            if (isFirstTimeLoad)
             {
                 try
                 {
@@ -294,7 +294,7 @@ namespace EldeFen
                 catch
                 {
                 }
-                isFirsTimeLoad = false;
+                isFirstTimeLoad = false;
             }
         }
 

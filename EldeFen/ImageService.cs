@@ -27,7 +27,7 @@ namespace EldeFen
         }
     }
 
-    public class IconImageLoadedEvemtArgs : EventArgs
+    public class IconImageLoadedEventArgs : EventArgs
     {
         public string PageUri;
     }
