@@ -19,7 +19,6 @@ namespace DordeVex
         {
             try
             {
-                var web = HistoryList.SelectedItem;
                 ProgramData.Current.CurrentBrowser.Navigate(((WebPage)HistoryList.SelectedItem).PageUrl);
                 this.NavigationService.GoBack();
             }
@@ -28,8 +27,7 @@ namespace DordeVex
 
         private void OpenInNewTab_Click(object sender, RoutedEventArgs e)
         {
-            ListBox lb = HistoryList;
-            var l = lb.ItemContainerGenerator.ContainerFromItem(((sender as MenuItem).DataContext)) as ListBoxItem;
+            var l = HistoryList.ItemContainerGenerator.ContainerFromItem(((sender as MenuItem).DataContext)) as ListBoxItem;
             EldeFen.Browser br = new EldeFen.Browser() { InitialUri = ((WebPage)l.Content).PageUrl };
             ProgramData.Current.NewTab(br);
             ProgramData.Current.ToDoCommand.Add("NavigateToTab " + ProgramData.Current.Browsers.IndexOf(br));
@@ -38,15 +36,13 @@ namespace DordeVex
 
         private void Remove_Click(object sender, RoutedEventArgs e)
         {
-            ListBox lb = HistoryList;
-            var l = lb.ItemContainerGenerator.ContainerFromItem(((sender as MenuItem).DataContext)) as ListBoxItem;
+            var l = HistoryList.ItemContainerGenerator.ContainerFromItem(((sender as MenuItem).DataContext)) as ListBoxItem;
             ProgramData.Current.RemoveFromHistory(((WebPage)l.Content));
         }
 
         private void AddToFavorite_Click(object sender, RoutedEventArgs e)
         {
-            ListBox lb = HistoryList;
-            var l = lb.ItemContainerGenerator.ContainerFromItem(((sender as MenuItem).DataContext)) as ListBoxItem;
+            var l = HistoryList.ItemContainerGenerator.ContainerFromItem(((sender as MenuItem).DataContext)) as ListBoxItem;
 
             if (((WebPage)l.Content).IsFavorite)
                 ProgramData.Current.RemoveFromFavorite(((WebPage)l.Content));
