@@ -5,7 +5,7 @@ using Xunit;
 
 namespace DordeVex.Tests
 {
-    // The rules of ProgramData that the tab and history jobs rest on.
+    // The rules of ProgramData that the tabs and the history rest on.
     public class ProgramDataTests
     {
         [Fact]

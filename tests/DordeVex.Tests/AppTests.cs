@@ -17,8 +17,8 @@ using Xunit;
 
 namespace DordeVex.Tests
 {
-    // One test a job of DESIGN.md, each done on the phone as a person does it.
-    public class JobTests
+    // One test for each thing the app does, each done on the phone as a person does it.
+    public class AppTests
     {
         private static ProgramData Data => ProgramData.Current;
 
